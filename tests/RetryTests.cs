@@ -9,7 +9,9 @@ using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading.Tasks;
 
+using Sage.ELNETIA.Licensing.Interfaces;
 using Sage.ELNETIA.Licensing.Proxy;
+using Sage.ELNETIA.Licensing.Stubs;
 
 using Xunit;
 
@@ -30,7 +32,7 @@ namespace Sage.ELNETIA.Licensing.Tests
             public override void WriteLine(string message) { Lines.Enqueue(message); }
         }
 
-        private static Uri FreeLocalhostUri()
+        internal static Uri FreeLocalhostUri()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -57,6 +59,32 @@ namespace Sage.ELNETIA.Licensing.Tests
             finally
             {
                 Trace.Listeners.Remove(listener);
+            }
+        }
+
+        [Fact]
+        public void CallAfterTheServiceRestartsAnswersOnANewRawProxy()
+        {
+            CollectingTraceListener listener = new CollectingTraceListener();
+            Uri                     uri      = FreeLocalhostUri();
+            ServiceHost             host     = LicenseServiceHost.Open(uri);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                LicenseServiceProxy proxy = LicenseServiceProxyFactory.Create(uri);
+                proxy.SetAllocationModeToAll(new Product { Name = "Payroll" });
+                host.Abort();
+                host = LicenseServiceHost.Open(uri);
+
+                proxy.GetRegistrationInfo();
+
+                Assert.Equal(new[] { "GetRegistrationInfo " }, proxy.GetEventLogEntries().Select(entry => entry.Message));
+                Assert.Contains(listener.Lines, line => line.Contains("retrying on a new raw proxy"));
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+                host.Abort();
             }
         }
     }

@@ -362,8 +362,8 @@ namespace Sage.ELNETIA.Licensing.Proxy
                 if (_grantedLicenseUses.Count == 0)
                 {
                     // Join runs while _syncRoot is held. The renewal loop takes the same lock only
-                    // after its wait returns, and it checks the stop event before locking again,
-                    // so the join can complete.
+                    // in short tries that stop once the stop event is set, so the join can
+                    // complete.
                     ShutdownUseRenewalThread();
                 }
             }
@@ -454,8 +454,15 @@ namespace Sage.ELNETIA.Licensing.Proxy
             while (!LicenseServiceProxy._stopUseRenewalThread.WaitOne(dueTime))
             {
                 Sage.Diagnostics.VerboseTrace.WriteLine(null, "timeout received, renewing active uses");
-                // Holding the lock keeps the list from changing while RenewUses sends it.
-                lock (LicenseServiceProxy._syncRoot)
+                // Holding the lock keeps the list from changing while RenewUses sends it. It is
+                // taken in short tries that watch the stop event, because a shutdown holds the
+                // lock while it joins this thread.
+                bool lockTaken = false;
+                while (!lockTaken && !LicenseServiceProxy._stopUseRenewalThread.WaitOne(0))
+                    Monitor.TryEnter(LicenseServiceProxy._syncRoot, 10, ref lockTaken);
+                if (!lockTaken)
+                    break;
+                try
                 {
                     try
                     {
@@ -487,6 +494,10 @@ namespace Sage.ELNETIA.Licensing.Proxy
                         // renewals.
                         TraceException(ex);
                     }
+                }
+                finally
+                {
+                    Monitor.Exit(LicenseServiceProxy._syncRoot);
                 }
             }
             Sage.Diagnostics.VerboseTrace.WriteLine(null, "thread stopped");

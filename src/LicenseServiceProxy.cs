@@ -415,7 +415,7 @@ namespace Sage.ELNETIA.Licensing.Proxy
                     // Clears any stop signal left over from an earlier shutdown. Without this, a
                     // restarted thread would exit immediately.
                     LicenseServiceProxy._stopUseRenewalThread.Reset();
-                    LicenseServiceProxy._useRenewalThread = new Thread((System.Threading.ThreadStart)LicenseServiceProxy.UseRenewalThread);
+                    LicenseServiceProxy._useRenewalThread = new Thread(LicenseServiceProxy.UseRenewalThread);
                     // A background thread so it does not keep the process alive if uses are never
                     // relinquished.
                     LicenseServiceProxy._useRenewalThread.IsBackground = true;
@@ -437,7 +437,7 @@ namespace Sage.ELNETIA.Licensing.Proxy
                     // Blocks until the current renewal round finishes and the loop sees the stop
                     // event.
                     LicenseServiceProxy._useRenewalThread.Join();
-                    LicenseServiceProxy._useRenewalThread = (Thread)null;
+                    LicenseServiceProxy._useRenewalThread = null;
                     Sage.Diagnostics.VerboseTrace.WriteLine(null, "'stopping thread' completed");
                 }
             }
@@ -466,25 +466,25 @@ namespace Sage.ELNETIA.Licensing.Proxy
                 {
                     try
                     {
-                        LicenseServiceProxy licenseServiceProxy = (LicenseServiceProxy)null;
+                        LicenseServiceProxy licenseServiceProxy = null;
                         try
                         {
                             // A new proxy is made for each round, so there is no connection to
                             // keep alive between periods.
                             licenseServiceProxy = LicenseServiceProxyFactory.Create(LicenseServiceProxy._licenseServiceUri);
-                            Sage.Diagnostics.VerboseTrace.WriteLine(null, "timeout received, renewing {1} active uses",  (object)typeof(LicenseServiceProxy).FullName, _grantedLicenseUses.Count() );
-                            licenseServiceProxy.RenewUses((IEnumerable<LicenseUseToken>)LicenseServiceProxy._grantedLicenseUses);
+                            Sage.Diagnostics.VerboseTrace.WriteLine(null, "timeout received, renewing {1} active uses",  typeof(LicenseServiceProxy).FullName, _grantedLicenseUses.Count() );
+                            licenseServiceProxy.RenewUses(LicenseServiceProxy._grantedLicenseUses);
                             licenseServiceProxy.Close();
                             // Clearing the reference marks success, so the finally block aborts
                             // only a proxy that failed before Close completed.
-                            licenseServiceProxy = (LicenseServiceProxy)null;
+                            licenseServiceProxy = null;
                         }
                         finally
                         {
                             if (licenseServiceProxy != null)
                             {
                                 licenseServiceProxy.Abort();
-                                licenseServiceProxy = (LicenseServiceProxy)null;
+                                licenseServiceProxy = null;
                             }
                         }
                     }
@@ -511,11 +511,7 @@ namespace Sage.ELNETIA.Licensing.Proxy
         {
             if (ex == null)
                 return;
-            Sage.Diagnostics.VerboseTrace.WriteLine(null, "{0}{1}", new object[2]
-            {
-                (object) ex.ToString(),
-                (object) (ex.InnerException != null ? "\n\nInner exception:" : string.Empty)
-            });
+            Sage.Diagnostics.VerboseTrace.WriteLine(null, "{0}{1}", ex.ToString(), ex.InnerException != null ? "\n\nInner exception:" : string.Empty);
             LicenseServiceProxy.TraceException(ex.InnerException);
         }
     }

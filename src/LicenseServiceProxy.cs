@@ -84,7 +84,7 @@ namespace Sage.ELNETIA.Licensing.Proxy
             // Reads the client type by reflection from the static public "Read" method on a type
             // in the loaded assembly. The same lookup is repeated in each client-context method
             // below, and it runs once per call, outside the retried delegate.
-            ClientType clientType = (ClientType)ClientTypeReaderAssembly.Load().GetType("Sage.ELNETIA.Licensing.EmbeddedClientTypeReader").InvokeMember("Read", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod | BindingFlags.Default, null, null, new object[] { });
+            ClientType clientType = (ClientType)ClientTypeReaderAssembly.Load().GetType("Sage.ELNETIA.Licensing.EmbeddedClientTypeReader").InvokeMember("Read", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, new object[] { });
 
             return (CheckOutInfo)RetvalCallRawProxy
                 (
@@ -97,7 +97,7 @@ namespace Sage.ELNETIA.Licensing.Proxy
 
         public IEnumerable<LicenseUseToken> GetCheckOutTokensForClient()
         {
-            ClientType clientType = (ClientType)ClientTypeReaderAssembly.Load().GetType("Sage.ELNETIA.Licensing.EmbeddedClientTypeReader").InvokeMember("Read", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod | BindingFlags.Default, null, null, new object[] { });
+            ClientType clientType = (ClientType)ClientTypeReaderAssembly.Load().GetType("Sage.ELNETIA.Licensing.EmbeddedClientTypeReader").InvokeMember("Read", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, new object[] { });
 
             return (IEnumerable<LicenseUseToken>)RetvalCallRawProxy
                 (
@@ -110,7 +110,7 @@ namespace Sage.ELNETIA.Licensing.Proxy
 
         public IEnumerable<LicenseUseToken> GetRequestedUsesForClient()
         {
-            ClientType clientType = (ClientType)ClientTypeReaderAssembly.Load().GetType("Sage.ELNETIA.Licensing.EmbeddedClientTypeReader").InvokeMember("Read", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod | BindingFlags.Default, null, null, new object[] { });
+            ClientType clientType = (ClientType)ClientTypeReaderAssembly.Load().GetType("Sage.ELNETIA.Licensing.EmbeddedClientTypeReader").InvokeMember("Read", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, new object[] { });
 
             return (IEnumerable<LicenseUseToken>)RetvalCallRawProxy
                 (
@@ -255,7 +255,7 @@ namespace Sage.ELNETIA.Licensing.Proxy
 
         public IEnumerable<LicenseUseToken> RequestUses(IEnumerable<Sage.ELNETIA.Licensing.Interfaces.License> licenseTokens)
         {
-            ClientType clientType = (ClientType)ClientTypeReaderAssembly.Load().GetType("Sage.ELNETIA.Licensing.EmbeddedClientTypeReader").InvokeMember("Read", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod | BindingFlags.Default, null, null, new object[] { });
+            ClientType clientType = (ClientType)ClientTypeReaderAssembly.Load().GetType("Sage.ELNETIA.Licensing.EmbeddedClientTypeReader").InvokeMember("Read", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, new object[] { });
 
             IEnumerable<LicenseUseToken> result = (IEnumerable<LicenseUseToken>)RetvalCallRawProxy
                 (
@@ -288,7 +288,7 @@ namespace Sage.ELNETIA.Licensing.Proxy
 
         public CheckOutResults UpdateAllocationAndCheckOut(Product product, IEnumerable<LicenseInfo> originalLicenseInfos, IEnumerable<LicenseUseToken> checkOutUseTokens)
         {
-            ClientType clientType = (ClientType)ClientTypeReaderAssembly.Load().GetType("Sage.ELNETIA.Licensing.EmbeddedClientTypeReader").InvokeMember("Read", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod | BindingFlags.Default, null, null, new object[] { });
+            ClientType clientType = (ClientType)ClientTypeReaderAssembly.Load().GetType("Sage.ELNETIA.Licensing.EmbeddedClientTypeReader").InvokeMember("Read", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, new object[] { });
 
             return (CheckOutResults)RetvalCallRawProxy
                 (
@@ -301,7 +301,7 @@ namespace Sage.ELNETIA.Licensing.Proxy
 
         public Guid UpdateAllocationAndCheckIn(Product product, IEnumerable<LicenseInfo> originalLicenseInfos, IEnumerable<LicenseUseToken> checkInUseTokens)
         {
-            ClientType clientType = (ClientType)ClientTypeReaderAssembly.Load().GetType("Sage.ELNETIA.Licensing.EmbeddedClientTypeReader").InvokeMember("Read", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod | BindingFlags.Default, null, null, new object[] { });
+            ClientType clientType = (ClientType)ClientTypeReaderAssembly.Load().GetType("Sage.ELNETIA.Licensing.EmbeddedClientTypeReader").InvokeMember("Read", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null, new object[] { });
 
             return (Guid)RetvalCallRawProxy
                 (
